@@ -9,12 +9,10 @@ using System.Windows.Interop;
 using Img.Helpers;
 using Img.ViewModels;
 using Img.Views;
-using MagickViewer.Helpers;
-using MagickViewer.Services;
 using MagicView.Helpers;
 using MagicView.Services;
 using MagicView.Views;
-using Version = MagickViewer.Services.Version;
+using Version = MagicView.Services.Version;
 namespace Img;
 
 /// <summary>

@@ -36,7 +36,7 @@ namespace Img.Services
                     int? offset = exifThumbnail.AdjustedThumbnailOffset;
                     // A missing length tag gives null, and then every path in this method is
                     // skipped, because each one needs a length.
-                    int? length = exifThumbnail.GetInt32(ExifDirectoryBase.TagThumbnailLength);
+                    int? length = exifThumbnail.GetInt32(ExifThumbnailDirectory.TagThumbnailLength);
 
                     if (offset != null && length != null && length > 0)
                     {
@@ -53,7 +53,7 @@ namespace Img.Services
                     }
 
                     // 方法2：直接使用ThumbnailOffset
-                    offset = exifThumbnail.GetInt32(ExifDirectoryBase.TagThumbnailOffset);
+                    offset = exifThumbnail.GetInt32(ExifThumbnailDirectory.TagThumbnailOffset);
                     if (offset != null && length != null && length > 0)
                     {
                         using var stream = File.OpenRead(this.ImagePath);
@@ -75,10 +75,10 @@ namespace Img.Services
                         try
                         {
                             // 尝试获取缩略图偏移量和长度标签（普通查询不抛异常）
-                            if (exifDir.ContainsTag(ExifDirectoryBase.TagThumbnailOffset) && exifDir.ContainsTag(ExifDirectoryBase.TagThumbnailLength))
+                            if (exifDir.ContainsTag(ExifThumbnailDirectory.TagThumbnailOffset) && exifDir.ContainsTag(ExifThumbnailDirectory.TagThumbnailLength))
                             {
-                                int? offset = exifDir.GetInt32(ExifDirectoryBase.TagThumbnailOffset);
-                                int? length = exifDir.GetInt32(ExifDirectoryBase.TagThumbnailLength);
+                                int? offset = exifDir.GetInt32(ExifThumbnailDirectory.TagThumbnailOffset);
+                                int? length = exifDir.GetInt32(ExifThumbnailDirectory.TagThumbnailLength);
 
                                 if (offset != null && length != null && length > 0)
                                 {
@@ -120,10 +120,10 @@ namespace Img.Services
                     {
                         if (directory is ExifDirectoryBase exifDir)
                         {
-                            if (exifDir.ContainsTag(ExifDirectoryBase.TagThumbnailOffset) && exifDir.ContainsTag(ExifDirectoryBase.TagThumbnailLength))
+                            if (exifDir.ContainsTag(ExifThumbnailDirectory.TagThumbnailOffset) && exifDir.ContainsTag(ExifThumbnailDirectory.TagThumbnailLength))
                             {
-                                int? offset = exifDir.GetInt32(ExifDirectoryBase.TagThumbnailOffset);
-                                int? length = exifDir.GetInt32(ExifDirectoryBase.TagThumbnailLength);
+                                int? offset = exifDir.GetInt32(ExifThumbnailDirectory.TagThumbnailOffset);
+                                int? length = exifDir.GetInt32(ExifThumbnailDirectory.TagThumbnailLength);
 
                                 if (offset != null && length != null && length > 0)
                                 {
@@ -150,10 +150,10 @@ namespace Img.Services
                 {
                     try
                     {
-                        if (subifdDir.ContainsTag(ExifDirectoryBase.TagThumbnailOffset) && subifdDir.ContainsTag(ExifDirectoryBase.TagThumbnailLength))
+                        if (subifdDir.ContainsTag(ExifThumbnailDirectory.TagThumbnailOffset) && subifdDir.ContainsTag(ExifThumbnailDirectory.TagThumbnailLength))
                         {
-                            int? offset = subifdDir.GetInt32(ExifDirectoryBase.TagThumbnailOffset);
-                            int? length = subifdDir.GetInt32(ExifDirectoryBase.TagThumbnailLength);
+                            int? offset = subifdDir.GetInt32(ExifThumbnailDirectory.TagThumbnailOffset);
+                            int? length = subifdDir.GetInt32(ExifThumbnailDirectory.TagThumbnailLength);
 
                             if (offset != null && length != null && length > 0)
                             {

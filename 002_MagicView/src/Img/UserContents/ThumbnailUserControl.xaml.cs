@@ -1,5 +1,5 @@
 using Img.Helpers;
-using MagickViewer.Helpers;
+using MagicView.Helpers;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,6 @@
 using System;
 using System.Text.Json;
-using MagickViewer.Helpers;
+using MagicView.Helpers;
 
 namespace MagicView.Services
 {

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Img.Helpers;
-using MagickViewer.Helpers;
 
 namespace MagicView.UserContents
 {

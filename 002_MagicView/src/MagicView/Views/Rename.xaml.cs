@@ -1,6 +1,6 @@
 using Img;
 using Img.Helpers;
-using Img.View;
+using Img.Views;
 using Img.ViewModels;
 using MagicView.Helpers;
 using System;
