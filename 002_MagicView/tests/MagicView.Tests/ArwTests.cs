@@ -51,3 +51,41 @@ public class ArwTests
         Assert.Null(new Arw(WriteRaw(dir, "a.arw", null)).GetPreviewImage());
     }
 }
+
+public class ExifMetadataExtractorTests
+{
+    [Fact]
+    public void ReadsThePreviewAndTheTurnOfARawFile()
+    {
+        using var dir = new TempFolder();
+        var jpeg = TempFolder.Jpeg();
+        var path = ArwTests.WriteRaw(dir, "a.arw", jpeg, orientation: 6);
+
+        var exif = new MagicView.ServiceImage.ExifMetadataExtractor();
+
+        Assert.Equal(jpeg, exif.GetExifThumbnail(path));
+        Assert.Equal(90, exif.GetOrientationDegrees(path));
+    }
+
+    [Theory]
+    [InlineData(3, 180)]
+    [InlineData(8, 270)]
+    [InlineData(5, 0)]
+    public void TurnsOrientationIntoClockwiseDegrees(ushort orientation, int degrees)
+    {
+        using var dir = new TempFolder();
+        var path = ArwTests.WriteRaw(dir, "a.arw", null, orientation);
+
+        Assert.Equal(degrees, new MagicView.ServiceImage.ExifMetadataExtractor().GetOrientationDegrees(path));
+    }
+
+    [Fact]
+    public void GivesNothingForAMissingFile()
+    {
+        using var dir = new TempFolder();
+        var exif = new MagicView.ServiceImage.ExifMetadataExtractor();
+
+        Assert.Null(exif.GetExifThumbnail(dir.File("gone.arw")));
+        Assert.Equal(0, exif.GetOrientationDegrees(dir.File("gone.arw")));
+    }
+}

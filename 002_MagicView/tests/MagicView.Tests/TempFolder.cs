@@ -16,6 +16,8 @@ public sealed class TempFolder : IDisposable
     {
         using var image = new MagickImage(MagickColors.SteelBlue, (uint)width, (uint)height);
         if (exif != null) image.SetProfile(exif);
+        // ImageMagick writes its own orientation into the EXIF profile.
+        if (exif?.GetValue(ExifTag.Orientation) is { } orientation) image.Orientation = (Orientation)orientation.Value;
         var path = File(name);
         if (format == MagickFormat.Unknown) image.Write(path); else image.Write(path, format);
         return path;
