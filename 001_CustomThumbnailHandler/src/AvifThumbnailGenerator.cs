@@ -190,7 +190,7 @@ namespace CustomThumbnailHandler
                     Log.LogToFile($"成功读取 AVIF 图像: {image.Width}x{image.Height}, 格式={image.Format}", false);
 
                     // 按 maxSize 等比缩小图像（保持宽高比）
-                    var geometry = new MagickGeometry((int)maxSize, (int)maxSize);
+                    var geometry = new MagickGeometry(maxSize, maxSize);
                     geometry.FillArea = false;
                     // Only shrinks to fit a maxSize square, keeping the aspect ratio: 4000x3000 at
                     // 256 gives 256x192; smaller images are not enlarged.
@@ -238,7 +238,7 @@ namespace CustomThumbnailHandler
                     {
                         Log.LogToFile($"使用默认设置读取图像成功: {image.Width}x{image.Height}", false);
 
-                        var geometry = new MagickGeometry((int)maxSize, (int)maxSize);
+                        var geometry = new MagickGeometry(maxSize, maxSize);
                         geometry.FillArea = false;
                         geometry.Greater = true;
                         image.Resize(geometry);

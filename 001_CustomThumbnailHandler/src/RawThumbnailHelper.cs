@@ -261,7 +261,7 @@ private static byte[] ReadThumbnailFromDirectory(ExifDirectoryBase dir, Stream s
                     Log.LogToFile($"成功读取 ARW 图像: {image.Width}x{image.Height}, 格式={image.Format}", false);
 
                     // 按 maxSize 等比缩小图像
-                    var geometry = new MagickGeometry((int)maxSize, (int)maxSize);
+                    var geometry = new MagickGeometry(maxSize, maxSize);
                     geometry.FillArea = false;
                     // Greater only shrinks: e.g. 6000x4000 with maxSize 256 gives 256x171, while a
                     // 200x100 image stays as it is. FillArea false keeps the whole image inside
@@ -310,7 +310,7 @@ private static byte[] ReadThumbnailFromDirectory(ExifDirectoryBase dir, Stream s
                     {
                         Log.LogToFile($"使用默认设置读取图像成功: {image.Width}x{image.Height}", false);
 
-                        var geometry = new MagickGeometry((int)maxSize, (int)maxSize);
+                        var geometry = new MagickGeometry(maxSize, maxSize);
                         geometry.FillArea = false;
                         geometry.Greater = true;
                         image.Resize(geometry);

@@ -22,8 +22,8 @@ namespace CustomThumbnailHandler
                 // below still enforces the limit.
                 var readSettings = new MagickReadSettings
                 {
-                    Width = maxEdge,
-                    Height = maxEdge
+                    Width = (uint)maxEdge,
+                    Height = (uint)maxEdge
                 };
                 using (var magickImage = new MagickImage(stream, readSettings))
 
@@ -36,7 +36,7 @@ namespace CustomThumbnailHandler
                     {
                         // Resize fits within maxEdge and keeps the aspect ratio: 4000x3000 at 256
                         // becomes 256x192.
-                        magickImage.Resize(maxEdge, maxEdge);
+                        magickImage.Resize((uint)maxEdge, (uint)maxEdge);
                     }
 
                     magickImage.Depth = 8; // 统一 8-bit
@@ -65,8 +65,8 @@ namespace CustomThumbnailHandler
             // 转 RGBA
             var pixels = image.GetPixels().ToByteArray(PixelMapping.RGBA);
 
-            int width = image.Width;
-            int height = image.Height;
+            int width = (int)image.Width;
+            int height = (int)image.Height;
 
             // 转换为 .NET BGRA
             byte[] bgraPixels = new byte[pixels.Length];
