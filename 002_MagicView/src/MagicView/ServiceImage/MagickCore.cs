@@ -44,12 +44,15 @@ namespace MagicView.ServiceImage
         /// </summary>
         public static BitmapSource ToBitmapSource(MagickImage image, bool full)
         {
-            long pixels = (long)image.Width * image.Height;
-            long maxPixels = Img.App.CurrentApp.ResolutionMaxPixels;
-            if (!full && pixels > maxPixels)
+            if (!full)
             {
-                double scale = Math.Sqrt((double)maxPixels / pixels);
-                image.Resize((uint)(image.Width * scale), (uint)(image.Height * scale));
+                long pixels = (long)image.Width * image.Height;
+                long maxPixels = Img.App.CurrentApp.ResolutionMaxPixels;
+                if (pixels > maxPixels)
+                {
+                    double scale = Math.Sqrt((double)maxPixels / pixels);
+                    image.Resize((uint)(image.Width * scale), (uint)(image.Height * scale));
+                }
             }
             int width = (int)image.Width;
             int height = (int)image.Height;

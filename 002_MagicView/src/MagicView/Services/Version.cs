@@ -14,7 +14,7 @@ namespace MagicView.Services
     /// </summary>
     public class Version
     {
-        private static readonly HttpClient Client = new() { Timeout = TimeSpan.FromSeconds(10) };
+        private static readonly HttpClient Client = new();
 
         public async Task<VersionInfo> OnlieVersionCode(int versionCode, string versionName)
         {
