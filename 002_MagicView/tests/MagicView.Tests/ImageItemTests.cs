@@ -60,10 +60,9 @@ public class ImageItemTests
     }
 
     [Theory]
-    [InlineData("jpg", "photo.nef", "NEF")]
     [InlineData("png", "photo.jpg", "PNG")]
     [InlineData("tif", "photo.tif", "TIF")]
-    public async Task DetectsFormatByRawListThenMetadataThenExtension(string content, string name, string expected)
+    public async Task DetectsFormatByMetadataBeforeExtension(string content, string name, string expected)
     {
         using var dir = new TempFolder();
 
