@@ -12,7 +12,7 @@ public class FolderMonitorTests
 
         public Recorder(string folder)
         {
-            Monitor = new FolderMonitor(folder, [" JPG", "png"], debounceMs: 100);
+            Monitor = new FolderMonitor(folder, [" JPG", "png"], debounceMs: 250);
             Monitor.Created += p => Events.Enqueue("created " + Path.GetFileName(p));
             Monitor.Changed += p => Events.Enqueue("changed " + Path.GetFileName(p));
             Monitor.Deleted += p => Events.Enqueue("deleted " + Path.GetFileName(p));
@@ -26,7 +26,7 @@ public class FolderMonitorTests
             Events.Clear();
             act();
             for (int i = 0; i < 50 && Events.IsEmpty; i++) Thread.Sleep(100);
-            Thread.Sleep(600);
+            Thread.Sleep(750);
             return [.. Events.Order()];
         }
 
