@@ -1,8 +1,57 @@
+using Img.Helpers;
+using MagicView.Helpers;
+using MagicView.Services;
+
 namespace Img.ViewModels;
 
 /// <summary>
-/// Data of the Setting window.
+/// Data of the Setting window: the BasisConfig values, read through SettingsService and saved
+/// with UpdateBasisConfig as each one changes, and the file associations of all formats.
 /// </summary>
 public class SettingViewModel : ViewModelBase
 {
+    private readonly SettingsService _settings = new();
+
+    public string[] Pages { get; } = { "基础设置", "缩略图", "文件关联" };
+
+    public bool AutoRotate
+    {
+        get => _settings.Current.Basis.AutoRotate;
+        set => Save(b => b.AutoRotate = value);
+    }
+
+    public bool LoadOriginal
+    {
+        get => _settings.Current.Basis.LoadOriginal;
+        set => Save(b => b.LoadOriginal = value);
+    }
+
+    public bool LoadRawOriginal
+    {
+        get => _settings.Current.Basis.LoadRawOriginal;
+        set => Save(b => b.LoadRawOriginal = value);
+    }
+
+    public bool Ctrl
+    {
+        get => _settings.Current.Basis.Ctrl;
+        set => Save(b => b.Ctrl = value);
+    }
+
+    public int CacheSize
+    {
+        get => _settings.Current.Basis.CacheSize;
+        set => Save(b => b.CacheSize = value);
+    }
+
+    public bool AssociateAll() => FileCesHelper.AssociateAllFormats(ImageFormatHelper.GetAllFormats());
+
+    public bool UnassociateAll() => FileCesHelper.UnassociateAllFormats(ImageFormatHelper.GetAllFormats());
+
+    private void Save(Action<BasisConfig> change)
+    {
+        var basis = _settings.Current.Basis;
+        change(basis);
+        _settings.UpdateBasisConfig(basis);
+    }
 }
