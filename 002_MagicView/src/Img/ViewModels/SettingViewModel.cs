@@ -5,8 +5,9 @@ using MagicView.Services;
 namespace Img.ViewModels;
 
 /// <summary>
-/// Data of the Setting window: the BasisConfig values, read through SettingsService and saved
-/// with UpdateBasisConfig as each one changes, and the file associations of all formats.
+/// Data of the Setting window: the BasisConfig values that decoding reads, through SettingsService
+/// and saved with UpdateBasisConfig as each one changes (Ctrl and CacheSize, which nothing reads,
+/// are kept as read), and the file associations of all formats.
 /// </summary>
 public class SettingViewModel : ViewModelBase
 {
@@ -30,18 +31,6 @@ public class SettingViewModel : ViewModelBase
     {
         get => _settings.Current.Basis.LoadRawOriginal;
         set => Save(b => b.LoadRawOriginal = value);
-    }
-
-    public bool Ctrl
-    {
-        get => _settings.Current.Basis.Ctrl;
-        set => Save(b => b.Ctrl = value);
-    }
-
-    public int CacheSize
-    {
-        get => _settings.Current.Basis.CacheSize;
-        set => Save(b => b.CacheSize = value);
     }
 
     public bool AssociateAll() => FileCesHelper.AssociateAllFormats(ImageFormatHelper.GetAllFormats());
