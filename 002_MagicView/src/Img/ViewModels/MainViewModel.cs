@@ -50,13 +50,15 @@ public class MainViewModel : ViewModelBase
     /// </summary>
     public string Title => SelectedImageItem == null
         ? "MagicView"
-        : $"{SelectedImageItem.FileName} ({_index + 1}/{_files.Count}) - MagicView";
+        : $"{Path.GetFileName(SelectedImageItem.FilePath)} ({_index + 1}/{_files.Count}) - MagicView";
 
     /// <summary>
-    /// Opens the file given at start with its folder's list.
+    /// Opens the file given at start (a relative path is taken from the working folder) with its
+    /// folder's list.
     /// </summary>
     public Task OnApplicationStartup(string path)
     {
+        path = Path.GetFullPath(path);
         OnContext(() => LoadImagesFromDirectory(path, path, "启动"));
         return Task.CompletedTask;
     }
