@@ -56,6 +56,7 @@ namespace MagicView.ServiceImage
             }
             int width = (int)image.Width;
             int height = (int)image.Height;
+            image.Depth = 8; // 统一 8-bit
             byte[] bgra = image.ToByteArray(MagickFormat.Bgra);
             var bitmap = BitmapSource.Create(width, height, 96, 96, PixelFormats.Bgra32, null, bgra, width * 4);
             bitmap.Freeze();
