@@ -28,6 +28,9 @@ namespace MagicView.UserContents
         // ✅ 只第一次 NavigateToString(HTML_TEMPLATE)
         private bool _pageInited = false;
 
+        // Completes when that first NavigateToString has loaded the template page (NavigationCompleted).
+        private Task? _pageLoaded;
+
         // ✅ 当前目录映射 host
         private string? _mappedHost = null;
         private int _hostSeq = 0;
@@ -714,8 +717,15 @@ function shouldFitAtOpen() {
                     // The flag is set before NavigateToString, and the template is loaded only
                     // once. Later switches call setImage on the same page instead of navigating.
                     _pageInited = true;
+                    var loaded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                    core.NavigationCompleted += (_, _) => loaded.TrySetResult(true);
+                    _pageLoaded = loaded.Task;
                     core.NavigateToString(HTML_TEMPLATE);
                 }
+
+                // NavigateToString is asynchronous: setImage needs the template's script, so every
+                // switch waits until the page has loaded (at once after the first).
+                await _pageLoaded!;
 
                 // 5) ✅ 用 image-ready 等“onload（指定 nav）”，不要用 NavigationCompleted
                 _imageReadyTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -730,8 +740,8 @@ function shouldFitAtOpen() {
                 if (IsDisposing())
                     return;
 
-                // The "window.__mv &&" guard turns the call into a no-op while the template page
-                // has not yet run its script, for example right after the first NavigateToString.
+                // The template page has loaded (awaited above), so window.__mv exists; the
+                // "window.__mv &&" guard only makes the call a no-op if that navigation failed.
                 await core.ExecuteScriptAsync(
                     $"window.__mv && window.__mv.setImage('{jsUrl}','{jsMini}', {myNav});");
 
