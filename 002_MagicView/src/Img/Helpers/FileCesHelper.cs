@@ -26,6 +26,11 @@ public class FileCesHelper
     /// </summary>
     private const int IconIndex = 0;
 
+    /// <summary>
+    /// 扩展名键下保存被本程序替换的原打开方式（取消关联时恢复）
+    /// </summary>
+    private const string PreviousProgIdValue = AppName + ".PreviousProgId";
+
     #endregion
 
     /// <summary>
@@ -121,7 +126,10 @@ Process.GetCurrentProcess().MainModule?.FileName
                     return false;
                 }
                 // The empty name is the key's default value; it points the extension at the ProgID
-                // written below, so the ProgID must exist for the link to do anything.
+                // written below, so the ProgID must exist for the link to do anything. The opener it
+                // replaces is kept beside it, so that unassociating restores it.
+                if (extKey.GetValue("") is string previous && previous.Length > 0 && previous != progId)
+                    extKey.SetValue(PreviousProgIdValue, previous);
                 extKey.SetValue("", progId);
             }
 
@@ -222,10 +230,8 @@ Process.GetCurrentProcess().MainModule?.FileName
                 string dot = ext.StartsWith('.') ? ext : "." + ext;
                 string progId = $"{AppName}.{dot.TrimStart('.')}.File";
 
-                // 先确保 ProgID 已注册
-                AssociateSingleFormat(dot);
-
-                if (!RunSetUserFta(dot, progId))
+                // 先确保 ProgID 已注册；未注册成功则不把默认程序指向它
+                if (!AssociateSingleFormat(dot) || !RunSetUserFta(dot, progId))
                     ok = false;
             }
 
@@ -316,23 +322,30 @@ AppContext.BaseDirectory;
         if (!extension.StartsWith('.')) extension = "." + extension;
         string progId = $"{AppName}.{extension.TrimStart('.')}.File";
 
+        bool ok = true;
         try
         {
             // 先检查当前关联是否属于本程序
             try
             {
-                // The extension key is removed only when its default value still names this
-                // program's ProgID, so an opener chosen later by another program is kept.
+                // The extension's opener is reset only when its default value still names this
+                // program's ProgID, so an opener chosen later by another program is kept. The key
+                // itself stays, with its content type, perceived type and other programs' entries.
                 using var extKey = Registry.ClassesRoot.OpenSubKey(extension, false);
                 if (extKey is not null)
                 {
                     string current = extKey.GetValue("")?.ToString();
                     if (current == progId)
                     {
-                        // DeleteSubKeyTree with false does not throw when the key is already gone,
-                        // so running an undo twice does no harm.
-                        Registry.ClassesRoot.DeleteSubKeyTree(extension, false);
-                        LogHelper.AddLog($"已删除注册表键：HKCR\\{extension}");
+                        using var writableKey = Registry.ClassesRoot.OpenSubKey(extension, true);
+                        // The opener replaced at association is put back; without one the default
+                        // value is removed.
+                        if (writableKey.GetValue(PreviousProgIdValue) is string previous)
+                            writableKey.SetValue("", previous);
+                        else
+                            writableKey.DeleteValue("", false);
+                        writableKey.DeleteValue(PreviousProgIdValue, false);
+                        LogHelper.AddLog($"已恢复注册表键：HKCR\\{extension}");
                     }
                     else
                     {
@@ -342,7 +355,8 @@ AppContext.BaseDirectory;
             }
             catch (Exception)
             {
-                // 忽略删除单个键的异常，继续删除 ProgID 等
+                // 删除单个键失败时继续删除 ProgID 等，但结果记为失败
+                ok = false;
             }
 
             // 删除 ProgID
@@ -355,14 +369,14 @@ AppContext.BaseDirectory;
             }
             catch (Exception)
             {
-                // 忽略
+                ok = false;
             }
 
             CleanUserFileExts(extension, progId);
 
-            // Failures inside the inner blocks are swallowed, so this method returns false only
-            // when the outer block throws.
-            return true;
+            // A failure in either inner block does not stop the other steps, but the result
+            // reports it.
+            return ok;
         }
         catch (Exception ex)
         {
