@@ -17,6 +17,7 @@ public class ImageItemTests
         exif.SetValue(ExifTag.ExposureTime, new Rational(1, 250));
         exif.SetValue(ExifTag.ISOSpeedRatings, [400]);
         exif.SetValue(ExifTag.FocalLength, new Rational(50, 1));
+        exif.SetValue(ExifTag.MaxApertureValue, new Rational(3, 1));
         exif.SetValue(ExifTag.Orientation, orientation);
         return exif;
     }
@@ -41,6 +42,26 @@ public class ImageItemTests
         Assert.Equal(new FileInfo(path).Length, item.FileSize);
         Assert.Equal(("TestMaker", "TestCam 1", "F2.8", "1/250 s", "ISO-400", "50.0 mm"),
             (item.CameraMaker, item.CameraModel, item.Aperture, item.ExposureTime, item.Iso, item.FocalLength));
+        Assert.Equal("JPG (JPG)", item.Format);
+        // The max aperture tag is an APEX value: 3 is F2.8.
+        Assert.Equal("F2.8", item.MaxAperture);
+    }
+
+    [Fact]
+    public async Task LoadsOnALaterCallAfterALoadWasCancelled()
+    {
+        using var dir = new TempFolder();
+        var path = dir.Image("photo.jpg", 60, 40, CameraExif(1));
+        // Made off the test's context, so its property changes are raised on the loading thread.
+        var item = await Task.Run(() => new ImageItem(path));
+        using var cts = new CancellationTokenSource();
+        // The first property the load sets cancels it, after it has started.
+        item.PropertyChanged += (_, _) => cts.Cancel();
+
+        await item.EnsureExpandLoadedAsync(cts.Token);
+        Assert.False(item.IsExpandLoaded);
+
+        await item.EnsureExpandLoadedAsync(CancellationToken.None);
         Assert.Equal("JPG (JPG)", item.Format);
     }
 

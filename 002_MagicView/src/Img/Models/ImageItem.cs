@@ -420,9 +420,10 @@ namespace Img.Models
                     }
                     if (MetadataExtractorTagNames.DateTimeTagNames.Contains(tag.Name))
                     {
-                        // When no pattern matches, StringToDateTime returns default(DateTime), not
-                        // null, and that value is stored.
-                        TakenDate = StringToDateTime(tag.Description);
+                        // When no pattern matches, StringToDateTime returns default(DateTime); that
+                        // is not stored, so TakenDate stays null and the IFD0 date can still fill it.
+                        var takenDate = StringToDateTime(tag.Description);
+                        if (takenDate != default) TakenDate = takenDate;
                     }
                     if (MetadataExtractorTagNames.CameraMakeTagNames.Contains(tag.Name))
                     {
@@ -522,13 +523,23 @@ namespace Img.Models
                         return;
                     }
 
-                    // The flag is set before any loading happens. IsExpandLoaded therefore turns
-                    // true as soon as a run starts, and a run cancelled after this point leaves
-                    // the item marked loaded, so later calls return at once without retrying.
+                    // The flag is set before any loading happens, so IsExpandLoaded turns true as
+                    // soon as a run starts. A run cancelled after this point clears it again
+                    // (Cancelled), so a later call loads the item.
                     _expandLoaded = true;
                 }
 
-                if (ct.IsCancellationRequested)
+                bool Cancelled()
+                {
+                    if (!ct.IsCancellationRequested) return false;
+                    lock (_expandLock)
+                    {
+                        _expandLoaded = false;
+                    }
+                    return true;
+                }
+
+                if (Cancelled())
                 {
                     return;
                 }
@@ -537,7 +548,7 @@ namespace Img.Models
                 // 使用微软的Windows API代码包读取图片的DPI和位深信息，并更新ImageItem类的相关属性
                 TryLoadWindowsDpiAndBitDepth();
 
-                if (ct.IsCancellationRequested)
+                if (Cancelled())
                 {
                     return;
                 }
@@ -562,6 +573,8 @@ namespace Img.Models
                     this._directories = ImageMetadataReader.ReadMetadata(FilePath) ?? Array.Empty<Directory>();
 
                     // 2) 魔数识别（更可靠，但 RAW 这一块可能仍需要扩展名兜底）
+                    // InitMetadata does not read the header, so it is read here when still unread.
+                    if (_fileHeaderReadCount <= 0) TryReadHeader();
                     var magicFormat = DetectFormatFromHeaderOrVoid0();
 
                     // 3) RAW 识别（扩展名白名单优先）
@@ -602,7 +615,7 @@ namespace Img.Models
                     this._directories = Array.Empty<Directory>();
                 }
 
-                if (ct.IsCancellationRequested)
+                if (Cancelled())
                 {
                     return;
                 }
@@ -770,7 +783,7 @@ namespace Img.Models
                 }
 
                 // The IFD0 date is used only while TakenDate is null. A value left by InitMetadata
-                // counts as set, even default(DateTime).
+                // counts as set.
                 if (TakenDate == null && exifIfd0 != null)
                 {
                     if (exifIfd0.TryGetDateTime((int)ExifDirectoryBase.TagDateTime, out var fbDt))
@@ -868,7 +881,8 @@ namespace Img.Models
                 // ---------------- Max Aperture ----------------
                 if (exifSubIfd != null && exifSubIfd.TryGetRational(37381, out var maxAp))
                 {
-                    double maxApValue = maxAp.ToDouble();
+                    // The tag holds an APEX value; the F-number is 2^(APEX/2), so APEX 3 gives F2.8.
+                    double maxApValue = Math.Pow(2, maxAp.ToDouble() / 2);
                     MaxAperture = "F" + maxApValue.ToString("F1");
                 }
 
@@ -1215,9 +1229,9 @@ namespace Img.Models
                 });
             }
 
-            // Header bytes come only from TryReadHeader, and only InitDefault calls it. On the
-            // InitMetadata path the count is still 0 here, so the method returns null and
-            // detection falls through to the RAW, directory and extension steps.
+            // Header bytes come from TryReadHeader, called by InitDefault or by the expand step
+            // before this. An empty or unreadable file leaves the count at 0, so the method returns
+            // null and detection falls through to the RAW, directory and extension steps.
             if (_fileHeaderReadCount <= 0)
                 return null;
 
