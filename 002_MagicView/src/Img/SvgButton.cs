@@ -186,9 +186,10 @@ namespace Img
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
-            // Enabling or disabling the button does not go through the mouse handlers, so both the
-            // picture and the border are refreshed here.
-            if (e.Property == IsEnabledProperty)
+            // Enabling or disabling the button does not go through the mouse handlers, and IsPressed
+            // changes after them (and by keyboard without them), so both the picture and the
+            // border are refreshed here.
+            if (e.Property == IsEnabledProperty || e.Property == IsPressedProperty)
             {
                 UpdateVisualState();
                 UpdateBorderBrush();
