@@ -267,9 +267,8 @@ namespace Img.UserContents
         /// <summary> 在注册表里写入缩略图 Handler </summary>
         private void RegisterThumbnailHandler(string ext, string clsid)
         {
-            // Writing to HKCR needs rights the process may not have; the caller in
-            // UpdateButon_Click does not catch here, so one failure stops the rest of the loop and
-            // also skips the ini save.
+            // Writing to HKCR needs rights the process may not have; UpdateButon_Click catches a
+            // failure per extension and leaves that extension unsaved.
             using (var rk = Registry.ClassesRoot.CreateSubKey(ext, true))
             {
                 // 扩展名下
@@ -386,21 +385,40 @@ namespace Img.UserContents
             }
 
             // ——最后，只把“新增的”扩展挂上 CLSID；只把“取消的”扩展对应的 ShellEx\Handler 删掉——
+            var failed = new List<string>();
             foreach (var newExt in newlySelected)
             {
-                RegisterThumbnailHandler(newExt, handlerClassId);
-                LogHelper.AddLog($"✔ 挂载成功：{newExt}");
+                try
+                {
+                    RegisterThumbnailHandler(newExt, handlerClassId);
+                    LogHelper.AddLog($"✔ 挂载成功：{newExt}");
+                }
+                catch (Exception ex)
+                {
+                    LogHelper.AddLog($"❌ 挂载失败 {newExt}：{ex.Message}");
+                    failed.Add(newExt);
+                }
             }
             foreach (var removedExt in removed)
             {
-                ClearThumbnailHandler(removedExt);
-                LogHelper.AddLog($"✔ 已取消挂载：{removedExt}");
+                try
+                {
+                    ClearThumbnailHandler(removedExt);
+                    LogHelper.AddLog($"✔ 已取消挂载：{removedExt}");
+                }
+                catch (Exception ex)
+                {
+                    LogHelper.AddLog($"❌ 取消挂载失败 {removedExt}：{ex.Message}");
+                    failed.Add(removedExt);
+                }
             }
 
-            // Saving happens only after all registry changes succeed, and OldChecked is then
+            // Saving skips the extensions whose registry change failed, so the ini keeps what the
+            // registry holds and the next click tries them again; for the rest OldChecked is
             // brought in line so the next click computes changes from this point.
             foreach (var item in ExtensionItems)
             {
+                if (failed.Contains(item.Extension)) continue;
                 iniConfig.WriteValue<bool>(iniConfigSection, item.Extension.Trim('.').ToUpperInvariant(), item.IsChecked);
                 item.OldChecked = item.IsChecked; // 更新旧状态
             }
@@ -419,8 +437,8 @@ namespace Img.UserContents
         {
             // ThumbnailRegistrar.exe 位于主程序目录下的 ShellExt 子目录
             string registrarPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ShellExt", "ThumbnailRegistrar.exe");
-            // If the registrar is missing, the registry edits and Explorer restart still happen
-            // afterwards; only the COM step is skipped.
+            // If the registrar is missing or not started, the registry edits and Explorer restart
+            // still happen afterwards; only the COM step is skipped.
             if (!File.Exists(registrarPath))
             {
                 System.Windows.MessageBox.Show(
@@ -438,7 +456,16 @@ namespace Img.UserContents
                 UseShellExecute = true,
                 Verb = "runas"  // 强制以管理员执行
             };
-            Process.Start(psi);
+            try
+            {
+                Process.Start(psi);
+            }
+            catch (Win32Exception ex)
+            {
+                // Declining the elevation prompt lands here; the COM step is skipped as when the
+                // registrar is missing.
+                LogHelper.AddLog($"❌ ThumbnailRegistrar.exe 未运行：{ex.Message}");
+            }
         }
     }
 }
