@@ -40,9 +40,10 @@ public class FolderMonitorTests
         using var rec = new Recorder(dir.Path);
         var a = dir.File("a.jpg");
 
+        // CreateNew only creates; File.Create also truncates, which is reported as a change.
         Assert.Equal(["created a.jpg"], rec.Take(() =>
         {
-            File.Create(a).Dispose();
+            new FileStream(a, FileMode.CreateNew).Dispose();
             File.WriteAllText(dir.File("a.txt"), "x");
         }));
         Assert.Equal(["changed a.jpg"], rec.Take(() =>
@@ -52,6 +53,20 @@ public class FolderMonitorTests
         }));
         Assert.Equal(["renamed a.jpg b.png"], rec.Take(() => File.Move(a, dir.File("b.png"))));
         Assert.Equal(["deleted b.png"], rec.Take(() => File.Delete(dir.File("b.png"))));
+    }
+
+    [Fact]
+    public void ReportsALaterKindOfEventOnTheSamePathWithinTheQuietTime()
+    {
+        using var dir = new TempFolder();
+        using var rec = new Recorder(dir.Path);
+        var a = dir.File("a.jpg");
+
+        Assert.Equal(["created a.jpg", "deleted a.jpg"], rec.Take(() =>
+        {
+            new FileStream(a, FileMode.CreateNew).Dispose();
+            File.Delete(a);
+        }));
     }
 
     [Fact]

@@ -7,8 +7,8 @@ namespace MagicView.Services
 {
     /// <summary>
     /// Watches a folder for file events that pass the extension filter, collapses bursts per path
-    /// into one event after a quiet period, and after a watcher error rescans the folder and
-    /// reports the differences against the last snapshot.
+    /// and kind of event into one event after a quiet period, and after a watcher error rescans
+    /// the folder and reports the differences against the last snapshot.
     /// </summary>
     public sealed class FolderMonitor : IDisposable
     {
@@ -68,9 +68,11 @@ namespace MagicView.Services
                 InternalBufferSize = 64 * 1024
             };
 
-            _watcher.Created += (_, e) => HandleEvent(e.FullPath, () => Created?.Invoke(e.FullPath));
-            _watcher.Deleted += (_, e) => HandleEvent(e.FullPath, () => Deleted?.Invoke(e.FullPath));
-            _watcher.Changed += (_, e) => HandleEvent(e.FullPath, () => Changed?.Invoke(e.FullPath));
+            // Each kind has its own key, so a file created and then deleted or changed within the
+            // quiet period reports both events, not only the first.
+            _watcher.Created += (_, e) => HandleEvent("NEW:", e.FullPath, () => Created?.Invoke(e.FullPath));
+            _watcher.Deleted += (_, e) => HandleEvent("DEL:", e.FullPath, () => Deleted?.Invoke(e.FullPath));
+            _watcher.Changed += (_, e) => HandleEvent("CHG:", e.FullPath, () => Changed?.Invoke(e.FullPath));
             _watcher.Renamed += (_, e) =>
             {
                 // Passes if either name matches, so renaming a picture to or from an unwatched
@@ -101,15 +103,18 @@ namespace MagicView.Services
             {
                 _resyncTimer?.Dispose();
                 _resyncTimer = null;
+                // Pending debounced events are dropped with the monitor.
+                foreach (var timer in _debounceTimers.Values) timer.Dispose();
+                _debounceTimers.Clear();
             }
 
             _watcher.Dispose();
         }
 
-        private void HandleEvent(string path, Action fire)
+        private void HandleEvent(string kind, string path, Action fire)
         {
             if (!PassFilter(path)) return;
-            Debounce(path, fire);
+            Debounce(kind + path, fire);
         }
 
         private void Debounce(string key, Action action)
@@ -210,7 +215,10 @@ namespace MagicView.Services
         private Dictionary<string, FileStamp> BuildSnapshot(string folder, bool recursive)
         {
             var dict = new Dictionary<string, FileStamp>(StringComparer.OrdinalIgnoreCase);
-            var opt = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            // Subfolders that cannot be read are skipped; otherwise the lazy enumeration would
+            // throw inside the loop below. Win32 matching and no skipped attributes keep "*.*"
+            // listing every file.
+            var opt = new EnumerationOptions { RecurseSubdirectories = recursive, IgnoreInaccessible = true, MatchType = MatchType.Win32, AttributesToSkip = 0 };
 
             IEnumerable<string> files;
             try
