@@ -143,9 +143,10 @@ namespace MagicView.UserContents {
             if (viewportW <= 1 || viewportH <= 1)
                 return false;
 
-            var displayedSize = Viewer.GetDisplayedSizeDip();
+            // The image's own size (1:1), not its size at the zoom kept from the previous image.
+            var imageSize = Viewer.CanonicalSizeDip;
 
-            if (displayedSize.Width <= viewportW && displayedSize.Height <= viewportH)
+            if (imageSize.Width <= viewportW && imageSize.Height <= viewportH)
                 return true;
 
             return false;
