@@ -728,9 +728,12 @@ function shouldFitAtOpen() {
                 await _pageLoaded!;
 
                 // 5) ✅ 用 image-ready 等“onload（指定 nav）”，不要用 NavigationCompleted
-                _imageReadyTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                var imageReadyTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                _imageReadyTcs = imageReadyTcs;
                 // A fresh completion source is created for each switch before the script runs, so
-                // a quick image-ready reply cannot hit a source that does not exist yet.
+                // a quick image-ready reply cannot hit a source that does not exist yet. This call
+                // awaits its own source: a later switch replaces the field, and this one then times
+                // out instead of waiting on the newer image.
                 EnsureWebMessageHooked(core);
 
                 var jsUrl = EscapeJsString(thisUrl);
@@ -750,7 +753,7 @@ function shouldFitAtOpen() {
                 // Waits at most 3 s for this switch's image-ready. On timeout the method returns
                 // without applying the checker setting; a broken image raises onerror in JS, which
                 // never posts image-ready, so it always ends this way.
-                var done = await Task.WhenAny(_imageReadyTcs.Task, timeoutTask);
+                var done = await Task.WhenAny(imageReadyTcs.Task, timeoutTask);
                 if (done == timeoutTask)
                 {
                     return;
@@ -763,7 +766,7 @@ function shouldFitAtOpen() {
 
                 // This has already completed when WhenAny picked it, so it returns at once. If
                 // MarkDisposing canceled it, it throws and the catch below logs the error.
-                await _imageReadyTcs.Task;
+                await imageReadyTcs.Task;
 
                 if (IsDisposing())
                     return;
