@@ -45,7 +45,10 @@ namespace MagicView.Views
             InitializeComponent();
             DataContext = Vm;
             if(vm is INotifyPropertyChanged npc)
+            {
                 npc.PropertyChanged += VmOnPropertyChanged;
+                Closed += (_, _) => npc.PropertyChanged -= VmOnPropertyChanged;
+            }
             PART_NewName.TextChanged += PART_NewName_TextChanged;
             CurrentPath = vm.CurrentImagePath;
             UIProperties.ImageDisplayUpdate(vm);
@@ -163,7 +166,7 @@ namespace MagicView.Views
 
             // The caret is moved past the new container so that repeated inserts, such as those
             // from a template load, appear left to right and not in reverse.
-            PART_NewName.CaretPosition = inlineUI.ContentEnd;
+            PART_NewName.CaretPosition = inlineUI.ElementEnd;
             PART_NewName.Focus();
         }
 
@@ -182,13 +185,13 @@ namespace MagicView.Views
                 var caretPosition = PART_NewName.CaretPosition;
 
                 // 检查是否在标签之后
-                if (caretPosition.GetPointerContext(LogicalDirection.Forward) ==
+                if (caretPosition.GetPointerContext(LogicalDirection.Backward) ==
                     TextPointerContext.ElementEnd)
                 {
-                    // This only applies when the caret sits at the end of an inline whose previous
-                    // sibling is a tag container. If the caret's parent is the Paragraph itself,
-                    // the cast yields null and the default Backspace runs.
-                    var inlineUI = (caretPosition.Parent as Inline)?.PreviousInline as InlineUIContainer;
+                    // This only applies when the element just before the caret is a tag container.
+                    // After text, or after any other element, the cast yields null and the default
+                    // Backspace runs.
+                    var inlineUI = caretPosition.GetAdjacentElement(LogicalDirection.Backward) as InlineUIContainer;
                     if (inlineUI != null)
                     {
                         var border = inlineUI.Child as Border;
