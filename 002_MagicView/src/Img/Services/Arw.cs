@@ -34,9 +34,9 @@ namespace Img.Services
                 {
                     // 方法1：尝试使用AdjustedThumbnailOffset
                     int? offset = exifThumbnail.AdjustedThumbnailOffset;
-                    // A missing length tag gives null, and then every path in this method is
-                    // skipped, because each one needs a length.
-                    int? length = exifThumbnail.GetInt32(ExifThumbnailDirectory.TagThumbnailLength);
+                    // A missing length tag gives null, and then methods 1 and 2 are skipped and the
+                    // per-directory search below is tried.
+                    int? length = exifThumbnail.TryGetInt32(ExifThumbnailDirectory.TagThumbnailLength, out var len) ? len : null;
 
                     if (offset != null && length != null && length > 0)
                     {
@@ -53,7 +53,7 @@ namespace Img.Services
                     }
 
                     // 方法2：直接使用ThumbnailOffset
-                    offset = exifThumbnail.GetInt32(ExifThumbnailDirectory.TagThumbnailOffset);
+                    offset = exifThumbnail.TryGetInt32(ExifThumbnailDirectory.TagThumbnailOffset, out var off) ? off : null;
                     if (offset != null && length != null && length > 0)
                     {
                         using var stream = File.OpenRead(this.ImagePath);

@@ -11,7 +11,7 @@ namespace Img.Services
         /// running when Associate is called.
         /// </summary>
         private static string AppPath =>
-            Process.GetCurrentProcess().MainModule.FileName;
+            Environment.ProcessPath;
 
         /// <summary>
         /// 在 HKCU 下注册文件类型关联，并notify Explorer 刷新
@@ -98,11 +98,13 @@ namespace Img.Services
             }
             catch { }
 
-            // 删除后缀到 ProgID 的映射
+            // 删除后缀到 ProgID 的映射（仅当它仍指向本程序）
             try
             {
                 using (var basekey = Registry.CurrentUser.OpenSubKey(@"Software\Classes", writable: true))
-                    basekey?.DeleteSubKey(extension, throwOnMissingSubKey: false);
+                using (var extKey = basekey?.OpenSubKey(extension))
+                    if (string.Equals(extKey?.GetValue("") as string, progId, StringComparison.OrdinalIgnoreCase))
+                        basekey.DeleteSubKey(extension, throwOnMissingSubKey: false);
             }
             catch { }
 

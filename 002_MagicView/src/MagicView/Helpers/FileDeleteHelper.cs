@@ -320,9 +320,10 @@ namespace MagicView.Helpers
                 filesToDelete.AddRange(Directory.GetFiles(directory, pattern, search_option));
             }
 
+            // An extension given twice ("jpg" and ".JPG") lists the same files twice; each is kept once.
             return moveToRecycleBin
-                ? MoveToRecycleBin([.. filesToDelete])
-                : DeleteFiles([.. filesToDelete]);
+                ? MoveToRecycleBin([.. filesToDelete.Distinct()])
+                : DeleteFiles([.. filesToDelete.Distinct()]);
         }
 
         /// <summary>

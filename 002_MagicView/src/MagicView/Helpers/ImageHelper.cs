@@ -245,13 +245,13 @@ namespace MagicView.Helpers
         {
             if (TimeSwitch)
             {
-                _sw.Start();
+                _sw.Value.Start();
             }
         }
         /// <summary>
-        /// One shared stopwatch: overlapping loads on several threads would mix their timings.
+        /// One stopwatch per thread, so loads overlapping on several threads keep their own timings.
         /// </summary>
-        private static readonly Stopwatch _sw = new Stopwatch();
+        private static readonly ThreadLocal<Stopwatch> _sw = new(() => new Stopwatch());
 
         /// <summary>
         ///  计时开关
@@ -266,9 +266,9 @@ namespace MagicView.Helpers
         {
             if (TimeSwitch)
             {
-                _sw.Stop();
-                LogHelper.AddLog($"耗时统计：{_sw.ElapsedMilliseconds} 毫秒 {path}");
-                _sw.Reset(); // 重置计时器
+                _sw.Value.Stop();
+                LogHelper.AddLog($"耗时统计：{_sw.Value.ElapsedMilliseconds} 毫秒 {path}");
+                _sw.Value.Reset(); // 重置计时器
             }
         }
         /// <summary>

@@ -498,6 +498,7 @@ namespace MagicView.Helpers
 
             // Use centerIfSmall: true so if the image is smaller than the box, it floats nicely
             ClampToBounds(centerIfSmall: true);
+            RaiseViewChanged();
         }
 
         // ---------------------------------------------------------------------------------

@@ -90,6 +90,11 @@ namespace MagicView.UserContents {
             PART_ViewRect.MouseLeftButtonDown += ViewRect_MouseLeftButtonDown;
             PART_ViewRect.MouseMove += ViewRect_MouseMove;
             PART_ViewRect.MouseLeftButtonUp += ViewRect_MouseLeftButtonUp;
+
+            // A capture lost before the button is released (e.g. the window is deactivated) ends
+            // the drag, so plain mouse moves afterwards do not pan or move the panel.
+            PART_ViewRect.LostMouseCapture += (_, __) => _draggingViewRect = false;
+            PART_Border.LostMouseCapture += (_, __) => _draggingWindow = false;
         }
 
         /// <summary>
@@ -166,10 +171,11 @@ namespace MagicView.UserContents {
         /// same ratio used to draw the picture.
         /// </summary>
         private void UpdateViewRectFromHelper() {
-            if (Helper == null)
+            if (Helper == null || _imgRectOnBird.IsEmpty)
+            {
+                PART_ViewRect.Visibility = Visibility.Collapsed;
                 return;
-            if (_imgRectOnBird.IsEmpty)
-                return;
+            }
 
             Rect vis = Helper.GetVisibleImageRect();
             if (vis.IsEmpty)
