@@ -11,7 +11,7 @@ namespace CustomThumbnailHandler
     /// </summary>
     public static class Log
     {
-        static readonly object LogSyncRoot = new object();
+        internal static readonly object LogSyncRoot = new object();
         public static void LogToFile(string msg, bool isErr = false)
         {
             string logPath = Path.Combine(

@@ -19,10 +19,10 @@ namespace CustomThumbnailHandler
     public class MyThumbnailHandler : SharpThumbnailHandler
     {
         /// <summary>
-        /// A separate lock from Log's, so writes from here and from Log to the same file are not
-        /// serialized against each other.
+        /// Log's own lock, so writes from here and from Log to the same file are serialized
+        /// against each other.
         /// </summary>
-        static readonly object LogSyncRoot = new object();
+        static readonly object LogSyncRoot = Log.LogSyncRoot;
         static MyThumbnailHandler()
         {
             // 托管侧的兜底解析器：在程序集目录及 runtimes 目录中查找依赖
@@ -179,7 +179,7 @@ namespace CustomThumbnailHandler
         }
 
         /// <summary>
-        /// A copy of Log.LogToFile with its own lock, writing to the same desktop file.
+        /// A copy of Log.LogToFile under the same lock, writing to the same desktop file.
         /// </summary>
         private static void LogToFile(string msg, bool isErr = false)
         {

@@ -298,10 +298,9 @@ private static byte[] ReadThumbnailFromDirectory(ExifDirectoryBase dir, Stream s
                 {
                     if (stream.CanSeek && originalPosition >= 0)
                     {
-                        // Puts the stream back where it was on entry, which is 0 when the caller
-                        // passed a rewound stream, so this decode starts over with format
-                        // detection.
-                        stream.Position = originalPosition;
+                        // Rewinds to the start, as the first decode did, so this decode starts over
+                        // with format detection whatever position the caller passed.
+                        stream.Position = 0;
                     }
 
                     Log.LogToFile("尝试使用默认设置重新读取图像", false);
