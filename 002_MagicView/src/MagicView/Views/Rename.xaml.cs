@@ -188,9 +188,8 @@ namespace MagicView.Views
                 if (caretPosition.GetPointerContext(LogicalDirection.Backward) ==
                     TextPointerContext.ElementEnd)
                 {
-                    // This only applies when the element just before the caret is a tag container.
-                    // After text, or after any other element, the cast yields null and the default
-                    // Backspace runs.
+                    // This only applies when the element just before the caret is a tag container;
+                    // after text, or after any other element, the default Backspace runs.
                     var inlineUI = caretPosition.GetAdjacentElement(LogicalDirection.Backward) as InlineUIContainer;
                     if (inlineUI != null)
                     {
