@@ -30,11 +30,9 @@ namespace CustomThumbnailHandler
             try
             {
                 // 1️⃣ 尝试 MetadataExtractor 提取嵌入缩略图
-                byte[] thumb = null;
-              
-                    // If extraction gives nothing, the stream position is already restored, so the
-                    // Magick fallback can rewind and read the whole file.
-                    thumb = ExtractAvifThumbnail(stream);
+                // If extraction gives nothing, the stream position is already restored, so the
+                // Magick fallback can rewind and read the whole file.
+                byte[] thumb = ExtractAvifThumbnail(stream);
 
                 // 2️⃣ 如果 MetadataExtractor 没拿到，则回退 ImageMagick
                 if (thumb == null || thumb.Length == 0)

@@ -112,8 +112,6 @@ namespace CustomThumbnailHandler
 
                 LogToFile($"处理文件扩展名：{ext}");
 
-                int thumbSize = (int)width;
-
                 // Everything not listed here, including HEIC and common formats, goes through
                 // ImageMagick.
                 switch (ext)
@@ -127,17 +125,17 @@ namespace CustomThumbnailHandler
                     case ".srf":   // Sony RAW
                     case ".nef":
                     case ".nrw":
-                        return RawThumbnailHelper.GetThumbnail(stream, (uint)thumbSize);
+                        return RawThumbnailHelper.GetThumbnail(stream, width);
 
                     // ✅ AVIF 格式
                     case ".avif":
-                        return AvifThumbnailGenerator.GetThumbnail(stream, (uint)thumbSize);
+                        return AvifThumbnailGenerator.GetThumbnail(stream, width);
                     case ".svg":
-                        return SvgThumbnailGenerator.GetThumbnail(stream, (uint)thumbSize);
+                        return SvgThumbnailGenerator.GetThumbnail(stream, width);
 
                     default:
                         // ✅ fallback：ImageMagick
-                        return ThumbnailFactory.CreateThumbnail(stream, thumbSize);
+                        return ThumbnailFactory.CreateThumbnail(stream, (int)width);
                 }
             }
             catch (Exception ex)

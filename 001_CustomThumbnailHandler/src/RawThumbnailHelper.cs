@@ -29,10 +29,8 @@ namespace CustomThumbnailHandler
             if (stream == null) return null;
             try
             {
-                byte[] thumb = null;
-
                 // 1️⃣ 尝试 MetadataExtractor 提取嵌入缩略图
-                thumb = GetExifThumbnail(stream);
+                byte[] thumb = GetExifThumbnail(stream);
 
                 // 2️⃣ 如果 MetadataExtractor 没拿到，则回退 ImageMagick
                 if (thumb == null || thumb.Length == 0)

@@ -86,14 +86,13 @@ namespace CustomThumbnailHandler
 
                         try
                         {
-                            // BytesSize is the size of the whole image, not of one row. The single
-                            // block copy assumes the Skia row stride equals the GDI+ stride (w*4);
-                            // if they differ the rows shift.
-                            var rowBytes = pixmap.Info.BytesSize;
-                            byte[] managedBuffer = new byte[rowBytes];
+                            // The whole image is copied in one block, which assumes the Skia row
+                            // stride equals the GDI+ stride (w*4); if they differ the rows shift.
+                            var imageBytes = pixmap.Info.BytesSize;
+                            byte[] managedBuffer = new byte[imageBytes];
 
-                            System.Runtime.InteropServices.Marshal.Copy(pixmap.GetPixels(), managedBuffer, 0, rowBytes);
-                            System.Runtime.InteropServices.Marshal.Copy(managedBuffer, 0, data.Scan0, rowBytes);
+                            System.Runtime.InteropServices.Marshal.Copy(pixmap.GetPixels(), managedBuffer, 0, imageBytes);
+                            System.Runtime.InteropServices.Marshal.Copy(managedBuffer, 0, data.Scan0, imageBytes);
                         }
                         finally
                         {
