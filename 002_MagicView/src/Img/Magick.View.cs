@@ -204,19 +204,19 @@ public partial class App : Application
         // Both later steps and the comparisons read VersionCode, so LocalVersion must run first.
         LocalVersion();
         LastVersionCache();
-        var onlie = false;
+        var online = false;
         // 读取上次联网检查的时间
-        var onlieStart = IniFile.ReadInt("Version", "UnixTimeSecond", 0);
+        var onlineStart = IniFile.ReadInt("Version", "UnixTimeSecond", 0);
         // An online check runs only when more than an hour has passed since the stored check time;
         // for example, stored 1000 and now 4601 is online. If the stored time is later than now,
         // the cached result is used instead.
-        if (UnixTimeSecond > onlieStart && UnixTimeSecond - onlieStart > 1 * 60 * 60)
+        if (UnixTimeSecond > onlineStart && UnixTimeSecond - onlineStart > 1 * 60 * 60)
         {
-            onlie = true;
+            online = true;
         }
-        if (onlie)
+        if (online)
         {
-            Task.Run(AppOnlie);
+            Task.Run(AppOnline);
         }
         else
         {
@@ -236,10 +236,10 @@ public partial class App : Application
         }
     }
 
-    private async Task AppOnlie()
+    private async Task AppOnline()
     {
         var version = new Version();
-        var versionInfo = await version.OnlieVersionCode(VersionCode, VersionName);
+        var versionInfo = await version.OnlineVersionCode(VersionCode, VersionName);
         if (versionInfo.Version > 0)
         {
             // The check time is saved only when the server reports a version above 0. A failed

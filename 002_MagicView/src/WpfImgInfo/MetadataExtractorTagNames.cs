@@ -18,7 +18,7 @@ namespace WpfImgInfo
         public static readonly HashSet<string> CameraModelTagNames = new() { "Model" };
         public static readonly HashSet<string> LensModelTagNames = new() { "Lens", "Lens Model" };
         public static readonly HashSet<string> ApertureTagNames = new() { "Aperture Value", "F-Number" };
-        public static readonly HashSet<string> MaxApertureTagsNames = new() { "Max Aperture Value" };
+        public static readonly HashSet<string> MaxApertureTagNames = new() { "Max Aperture Value" };
         public static readonly HashSet<string> ExposureTimeTagNames = new() { "Exposure Time" };
         public static readonly HashSet<string> ExposureBiasTagNames = new() { "Exposure Bias Value" };
         public static readonly HashSet<string> IsoTagNames = new() { "ISO Speed Ratings", "ISO Speed" };

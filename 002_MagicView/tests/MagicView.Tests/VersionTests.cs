@@ -32,19 +32,19 @@ public class VersionTests
     }
 
     [Fact]
-    public async Task OnlieVersionCode_AsksTheServerNamedInTheIni()
+    public async Task OnlineVersionCode_AsksTheServerNamedInTheIni()
     {
         var (url, query) = Serve("""{"version": 2, "updateUrl": "http://127.0.0.1/MagicView-2.zip"}""");
         new IniFileHelper().WriteValue("Version", "UpdateServer", url);
 
-        var info = await new MagicView.Services.Version().OnlieVersionCode(1, "1.0 beta");
+        var info = await new MagicView.Services.Version().OnlineVersionCode(1, "1.0 beta");
 
         Assert.Equal((2, "http://127.0.0.1/MagicView-2.zip"), (info.Version, info.UpdateUrl));
         Assert.Equal("/version?versionCode=1&versionName=1.0%20beta", await query.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
-    public async Task OnlieVersionCode_GivesVersionZeroWithoutAServerOrAnswer()
+    public async Task OnlineVersionCode_GivesVersionZeroWithoutAServerOrAnswer()
     {
         new IniFileHelper().WriteValue("Version", "UpdateServer", "");
         Assert.Equal((0, ""), await Ask());
@@ -56,7 +56,7 @@ public class VersionTests
 
         static async Task<(int, string)> Ask()
         {
-            var info = await new MagicView.Services.Version().OnlieVersionCode(1, "1.0");
+            var info = await new MagicView.Services.Version().OnlineVersionCode(1, "1.0");
             return (info.Version, info.UpdateUrl);
         }
     }

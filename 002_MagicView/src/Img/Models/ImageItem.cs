@@ -441,7 +441,7 @@ namespace Img.Models
                     {
                         Aperture = tag.Description ?? "";
                     }
-                    if (MetadataExtractorTagNames.MaxApertureTagsNames.Contains(tag.Name))
+                    if (MetadataExtractorTagNames.MaxApertureTagNames.Contains(tag.Name))
                     {
                         MaxAperture = tag.Description ?? "";
                     }

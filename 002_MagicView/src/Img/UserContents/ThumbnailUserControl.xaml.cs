@@ -19,7 +19,7 @@ namespace Img.UserContents
         /// <summary>
         /// One checkbox row per extension; OldChecked holds the state last persisted to the ini
         /// file, IsChecked the state the user is editing, and their difference drives what
-        /// UpdateButon_Click changes.
+        /// UpdateButton_Click changes.
         /// </summary>
         public class ThumbnailExtensionItem : INotifyPropertyChanged
         {
@@ -114,7 +114,7 @@ namespace Img.UserContents
 
             foreach (var ext in DefaultExtensions)
             {
-                // Same key transformation as the write in UpdateButon_Click; if the two diverge,
+                // Same key transformation as the write in UpdateButton_Click; if the two diverge,
                 // saved choices stop loading and every box shows unchecked.
                 var key = ext.Trim('.').ToUpperInvariant();
                 bool isChecked = iniConfig.ReadBool(iniConfigSection, key, false);
@@ -267,7 +267,7 @@ namespace Img.UserContents
         /// <summary> 在注册表里写入缩略图 Handler </summary>
         private void RegisterThumbnailHandler(string ext, string clsid)
         {
-            // Writing to HKCR needs rights the process may not have; UpdateButon_Click catches a
+            // Writing to HKCR needs rights the process may not have; UpdateButton_Click catches a
             // failure per extension and leaves that extension unsaved.
             using (var rk = Registry.ClassesRoot.CreateSubKey(ext, true))
             {
@@ -350,7 +350,7 @@ namespace Img.UserContents
             catch { }
         }
 
-        private void UpdateButon_Click(object sender, RoutedEventArgs e)
+        private void UpdateButton_Click(object sender, RoutedEventArgs e)
         {
             // 计算出本次与原来相比，哪些是“新增”打钩，哪些是“取消”打钩
             GetChanges(out var newlySelected, out var removed);

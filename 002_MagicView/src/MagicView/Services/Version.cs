@@ -16,7 +16,7 @@ namespace MagicView.Services
     {
         private static readonly HttpClient Client = new();
 
-        public async Task<VersionInfo> OnlieVersionCode(int versionCode, string versionName)
+        public async Task<VersionInfo> OnlineVersionCode(int versionCode, string versionName)
         {
             var server = new IniFileHelper().ReadString("Version", "UpdateServer", string.Empty);
             if (string.IsNullOrWhiteSpace(server))

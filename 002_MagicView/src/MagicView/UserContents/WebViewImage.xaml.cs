@@ -759,7 +759,7 @@ function shouldFitAtOpen() {
                     return;
                 }
 
-                await SetImageBackgruonAsync(); // 设置棋盘背景
+                await SetImageBackgroundAsync(); // 设置棋盘背景
 
                 if (IsDisposing())
                     return;
@@ -1084,7 +1084,7 @@ function shouldFitAtOpen() {
         // ==============================
         // ✅ 棋盘背景设置
         // ==============================
-        private async Task SetImageBackgruonAsync()
+        private async Task SetImageBackgroundAsync()
         {
             await EnsureWebView2WithTempUserDataAsync();
             var core = PART_WebView.CoreWebView2;

@@ -635,7 +635,7 @@ namespace MagicView.Views
         {
             //关闭按键
             public DrawingGroup? CloseIcon { get; set; }
-            public DrawingGroup? CloseIconHaver { get; set; }
+            public DrawingGroup? CloseIconHover { get; set; }
 
 
             //显示宽度
@@ -660,7 +660,7 @@ namespace MagicView.Views
 
             public WindowUIProperties()
             {
-                (CloseIcon, CloseIconHaver) = DrawingGroupHelper.GetNameToIcon(
+                (CloseIcon, CloseIconHover) = DrawingGroupHelper.GetNameToIcon(
                       "Icon_Close",
                        ResourceHelper.FindResource<Color>("Color.Text"),
                        Colors.White
