@@ -334,7 +334,7 @@ namespace Img.Models
 
             // 读取文件头 + WIC 尺寸兜底
             TryReadHeader();
-            // The header is read once here and reused later by DetectFormatFromHeaderOrVoid0. WIC
+            // The header is read once here and reused later by DetectFormatFromHeader. WIC
             // only fills a width or height that is still 0.
             TryFallbackSizeByWic();
 
@@ -575,7 +575,7 @@ namespace Img.Models
                     // 2) 魔数识别（更可靠，但 RAW 这一块可能仍需要扩展名兜底）
                     // InitMetadata does not read the header, so it is read here when still unread.
                     if (_fileHeaderReadCount <= 0) TryReadHeader();
-                    var magicFormat = DetectFormatFromHeaderOrVoid0();
+                    var magicFormat = DetectFormatFromHeader();
 
                     // 3) RAW 识别（扩展名白名单优先）
                     var rawByExt = IsRawByExtension();
@@ -1197,7 +1197,7 @@ namespace Img.Models
             return RawExtensionSet.Contains(ExtensionFormat);
         }
 
-        private string? DetectFormatFromHeaderOrVoid0()
+        private string? DetectFormatFromHeader()
         {
             uint ReadBeUInt32OrZero(int offset)
             {
@@ -1512,25 +1512,25 @@ namespace Img.Models
                 }
 
                 // 格式2: "8月 13 17:09:03 +0800 2025" 中文月份
-                var matchEn = Regex.Match(input, @"(\d{1,2})月\s*(\d{1,2})\s+(\d{1,2}):(\d{2}):(\d{2})\s+([+-]\d{2}:?\d{2})\s+(\d{4})");
-                if (matchEn.Success)
+                var matchCn = Regex.Match(input, @"(\d{1,2})月\s*(\d{1,2})\s+(\d{1,2}):(\d{2}):(\d{2})\s+([+-]\d{2}:?\d{2})\s+(\d{4})");
+                if (matchCn.Success)
                 {
-                    int month = int.Parse(matchEn.Groups[1].Value);
-                    int day = int.Parse(matchEn.Groups[2].Value);
-                    int hour = int.Parse(matchEn.Groups[3].Value);
-                    int minute = int.Parse(matchEn.Groups[4].Value);
-                    int second = int.Parse(matchEn.Groups[5].Value);
-                    string zone = matchEn.Groups[6].Value.Replace(":", "");
-                    int year = int.Parse(matchEn.Groups[7].Value);
+                    int month = int.Parse(matchCn.Groups[1].Value);
+                    int day = int.Parse(matchCn.Groups[2].Value);
+                    int hour = int.Parse(matchCn.Groups[3].Value);
+                    int minute = int.Parse(matchCn.Groups[4].Value);
+                    int second = int.Parse(matchCn.Groups[5].Value);
+                    string zone = matchCn.Groups[6].Value.Replace(":", "");
+                    int year = int.Parse(matchCn.Groups[7].Value);
 
-                    var utc = new DateTime(year, month, day, hour, minute, second); // 本地时间
+                    var localTime = new DateTime(year, month, day, hour, minute, second); // 本地时间
                     // Only the sign and hours of the offset are read, so "+0530" becomes +05:00.
                     // DateTimeOffset throws beyond ±14 hours.
                     var tzOffset = TimeSpan.FromHours(int.Parse(zone.Substring(0, 3)));
                     // DateTimeOffset.DateTime returns the same clock time that went in, so the
                     // offset does not shift the result: "8月 13 17:09:03 +0800 2025" gives
                     // 2025-08-13 17:09:03.
-                    return new DateTimeOffset(utc, tzOffset).DateTime; // Local
+                    return new DateTimeOffset(localTime, tzOffset).DateTime; // Local
                 }
 
                 // 格式3: 带时区 "2025-09-23T10:00:00-08:00"

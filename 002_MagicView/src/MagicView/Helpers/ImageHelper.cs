@@ -390,8 +390,8 @@ namespace MagicView.Helpers
                 bool isAppMarker = marker >= 0xE0 && marker <= 0xEF;
                 // Only APP1, APP2 and APP13 are removed; APP0 (JFIF) and other APPn segments are
                 // copied through.
-                bool isCommentOrExif = marker == 0xE1 /* EXIF */ || marker == 0xE2 /* ICC */ || marker == 0xED /* Photoshop */;
-                bool strip = isAppMarker && isCommentOrExif;
+                bool isExifIccOrPhotoshop = marker == 0xE1 /* EXIF */ || marker == 0xE2 /* ICC */ || marker == 0xED /* Photoshop */;
+                bool strip = isAppMarker && isExifIccOrPhotoshop;
 
                 if (!strip)
                     output.Write(jpeg, offset, 2 + segLen);

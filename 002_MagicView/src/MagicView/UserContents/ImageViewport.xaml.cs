@@ -97,7 +97,7 @@ namespace MagicView.UserContents {
             InitializeComponent();
 
             // 直接使用 XAML 中的控件，构建 Helper
-            _viewer = new ImageViewerTransformHelper(this.MainCanvas, this.FrameworkElement, this.MainImage);
+            _viewer = new ImageViewerTransformHelper(this.MainCanvas, this.ImageContainer, this.MainImage);
             // Zoom is limited to 5% to 5000%; each wheel step multiplies or divides the scale by
             // 1.15.
             _viewer.MinScale = 0.05;

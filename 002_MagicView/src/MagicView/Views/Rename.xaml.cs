@@ -322,10 +322,10 @@ namespace MagicView.Views
 
         private void LoadTemplateFromString()
         {
-            string html = UIProperties.TemplateStr;
+            string template = UIProperties.TemplateStr;
             // A null template leaves the current box content untouched. An empty string clears the
             // box.
-            if (html == null)
+            if (template == null)
                 return;
 
             // 清空现有内容
@@ -334,11 +334,11 @@ namespace MagicView.Views
             PART_NewName.Document.Blocks.Add(paragraph);
 
             // 用于提取标签 {xxxx} 和剩余文本
-            var matches = new Regex(@"(\{[^}]+\})");
+            var tagPattern = new Regex(@"(\{[^}]+\})");
             // The capturing group makes Split keep each {…} match as its own element, so text and
             // tags alternate. For example, "{Name}_x" splits into "", "{Name}", "_x". The empty
             // elements from adjacent tags or string ends are skipped below.
-            foreach (string part in matches.Split(html))
+            foreach (string part in tagPattern.Split(template))
             {
                 if (string.IsNullOrEmpty(part))
                     continue;
