@@ -33,9 +33,9 @@ public class SettingViewModel : ViewModelBase
         set => Save(b => b.LoadRawOriginal = value);
     }
 
-    public bool AssociateAll() => FileCesHelper.AssociateAllFormats(ImageFormatHelper.GetAllFormats());
+    public bool AssociateAll() => FileAssociationHelper.AssociateAllFormats(ImageFormatHelper.GetAllFormats());
 
-    public bool UnassociateAll() => FileCesHelper.UnassociateAllFormats(ImageFormatHelper.GetAllFormats());
+    public bool UnassociateAll() => FileAssociationHelper.UnassociateAllFormats(ImageFormatHelper.GetAllFormats());
 
     private void Save(Action<BasisConfig> change)
     {

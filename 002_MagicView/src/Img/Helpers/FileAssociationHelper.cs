@@ -7,7 +7,7 @@ namespace Img.Helpers;
 /// <summary>
 /// 文件关联辅助类，提供将程序关联到图片文件类型的功能，并在系统中注册相关的文件类型和打开方式。
 /// </summary>
-public class FileCesHelper
+public class FileAssociationHelper
 {
     #region 常量定义
 
