@@ -509,8 +509,7 @@ AppContext.BaseDirectory;
             return iconFile;
         }
 
-        // ",0" selects the icon at index 0 inside the executable; this is the value the IconIndex
-        // constant describes.
-        return AppPath + ",0";
+        // The suffix selects the icon at IconIndex inside the executable.
+        return $"{AppPath},{IconIndex}";
     }
 }

@@ -691,22 +691,22 @@ namespace Img.Models
                 // ---------------- JPEG ----------------
                 if (jpegDir != null)
                 {
-                    if (jpegDir.TryGetInt32(3, out var w)) TrySetSize(w, null);
-                    if (jpegDir.TryGetInt32(1, out var h)) TrySetSize(null, h);
+                    if (jpegDir.TryGetInt32(JpegDirectory.TagImageWidth, out var w)) TrySetSize(w, null);
+                    if (jpegDir.TryGetInt32(JpegDirectory.TagImageHeight, out var h)) TrySetSize(null, h);
                 }
 
                 // ---------------- PNG ----------------
                 if (pngDir != null)
                 {
-                    if (pngDir.TryGetInt32(1, out var w)) TrySetSize(w, null);
-                    if (pngDir.TryGetInt32(2, out var h)) TrySetSize(null, h);
+                    if (pngDir.TryGetInt32(PngDirectory.TagImageWidth, out var w)) TrySetSize(w, null);
+                    if (pngDir.TryGetInt32(PngDirectory.TagImageHeight, out var h)) TrySetSize(null, h);
                 }
 
                 // ---------------- BMP ----------------
                 if (bmpDir != null)
                 {
-                    if (bmpDir.TryGetInt32(2, out var w)) TrySetSize(w, null);
-                    if (bmpDir.TryGetInt32(1, out var h)) TrySetSize(null, h);
+                    if (bmpDir.TryGetInt32(BmpHeaderDirectory.TagImageWidth, out var w)) TrySetSize(w, null);
+                    if (bmpDir.TryGetInt32(BmpHeaderDirectory.TagImageHeight, out var h)) TrySetSize(null, h);
                 }
 
                 // ---------------- WEBP ----------------
@@ -714,7 +714,7 @@ namespace Img.Models
                 {
                     // This pair is applied only when both values are present; the other formats
                     // apply each side on its own.
-                    if (webpDir.TryGetInt32(2, out var w) && webpDir.TryGetInt32(1, out var h))
+                    if (webpDir.TryGetInt32(WebPDirectory.TagImageWidth, out var w) && webpDir.TryGetInt32(WebPDirectory.TagImageHeight, out var h))
                     {
                         TrySetSize(w, h);
                     }
@@ -723,27 +723,27 @@ namespace Img.Models
                 // ---------------- HEIF ----------------
                 if (heifDir != null)
                 {
-                    if (heifDir.TryGetInt32(1, out var w)) TrySetSize(w, null);
-                    if (heifDir.TryGetInt32(2, out var h)) TrySetSize(null, h);
+                    if (heifDir.TryGetInt32(HeicImagePropertiesDirectory.TagImageWidth, out var w)) TrySetSize(w, null);
+                    if (heifDir.TryGetInt32(HeicImagePropertiesDirectory.TagImageHeight, out var h)) TrySetSize(null, h);
                 }
 
                 // ---------------- EXIF SubIFD ----------------
                 if (exifSubIfd != null)
                 {
-                    if (exifSubIfd.TryGetInt32(0xA002, out var w)) TrySetSize(w, null);
-                    if (exifSubIfd.TryGetInt32(0xA003, out var h)) TrySetSize(null, h);
+                    if (exifSubIfd.TryGetInt32(ExifDirectoryBase.TagExifImageWidth, out var w)) TrySetSize(w, null);
+                    if (exifSubIfd.TryGetInt32(ExifDirectoryBase.TagExifImageHeight, out var h)) TrySetSize(null, h);
 
                     // Because TrySetSize keeps the larger value, the order of the two tag pairs
                     // does not change the result.
-                    if (exifSubIfd.TryGetInt32(0x0100, out w)) TrySetSize(w, null);
-                    if (exifSubIfd.TryGetInt32(0x0101, out h)) TrySetSize(null, h);
+                    if (exifSubIfd.TryGetInt32(ExifDirectoryBase.TagImageWidth, out w)) TrySetSize(w, null);
+                    if (exifSubIfd.TryGetInt32(ExifDirectoryBase.TagImageHeight, out h)) TrySetSize(null, h);
                 }
 
                 // ---------------- EXIF Image ----------------
                 if (exifImg != null)
                 {
-                    if (exifImg.TryGetInt32(0x0100, out var w)) TrySetSize(w, null);
-                    if (exifImg.TryGetInt32(0x0101, out var h)) TrySetSize(null, h);
+                    if (exifImg.TryGetInt32(ExifDirectoryBase.TagImageWidth, out var w)) TrySetSize(w, null);
+                    if (exifImg.TryGetInt32(ExifDirectoryBase.TagImageHeight, out var h)) TrySetSize(null, h);
                 }
 
                 // ---------------- 最后补全：当前还是 0 时再试一次系统兜底 ----------------
@@ -755,7 +755,7 @@ namespace Img.Models
                 }
 
                 // ---------------- Orientation（Exif 274） ----------------
-                if (exifIfd0 != null && exifIfd0.TryGetInt32((int)ExifDirectoryBase.TagOrientation, out var ori))
+                if (exifIfd0 != null && exifIfd0.TryGetInt32(ExifDirectoryBase.TagOrientation, out var ori))
                 {
                     // Values 5 to 8 swap DisplayWidth and DisplayHeight. Any other value,
                     // including out-of-range ones, is treated as upright.
@@ -772,11 +772,11 @@ namespace Img.Models
                 {
                     // The first sub-IFD date wins over the second, and either one overwrites a
                     // date stored by InitMetadata.
-                    if (exifSubIfd.TryGetDateTime(0x9003, out var taken))
+                    if (exifSubIfd.TryGetDateTime(ExifDirectoryBase.TagDateTimeOriginal, out var taken))
                     {
                         TakenDate = taken;
                     }
-                    else if (exifSubIfd.TryGetDateTime(0x9004, out var digitized))
+                    else if (exifSubIfd.TryGetDateTime(ExifDirectoryBase.TagDateTimeDigitized, out var digitized))
                     {
                         TakenDate = digitized;
                     }
@@ -786,7 +786,7 @@ namespace Img.Models
                 // counts as set.
                 if (TakenDate == null && exifIfd0 != null)
                 {
-                    if (exifIfd0.TryGetDateTime((int)ExifDirectoryBase.TagDateTime, out var fbDt))
+                    if (exifIfd0.TryGetDateTime(ExifDirectoryBase.TagDateTime, out var fbDt))
                     {
                         TakenDate = fbDt;
                     }
@@ -796,12 +796,12 @@ namespace Img.Models
                 // 1) 优先尝试从 IFD0 中读取（大多数厂商如索尼、尼康、佳能的基础相机信息在这里）
                 if (exifIfd0 != null)
                 {
-                    var makeFromIfd0 = exifIfd0.GetDescription(0x010F);
+                    var makeFromIfd0 = exifIfd0.GetDescription(ExifDirectoryBase.TagMake);
                     // IFD0 values overwrite whatever the tag-name pass in InitMetadata stored;
                     // blank descriptions leave the field untouched.
                     if (!string.IsNullOrWhiteSpace(makeFromIfd0)) CameraMaker = makeFromIfd0.Trim();
 
-                    var modelFromIfd0 = exifIfd0.GetDescription(0x0110);
+                    var modelFromIfd0 = exifIfd0.GetDescription(ExifDirectoryBase.TagModel);
                     if (!string.IsNullOrWhiteSpace(modelFromIfd0)) CameraModel = modelFromIfd0.Trim();
                 }
 
@@ -810,12 +810,12 @@ namespace Img.Models
                 {
                     // This fallback runs only while the field is empty, so a value from
                     // InitMetadata or IFD0 blocks it.
-                    var makeFromExifImg = exifImg.GetDescription(0x010F);
+                    var makeFromExifImg = exifImg.GetDescription(ExifDirectoryBase.TagMake);
                     if (!string.IsNullOrWhiteSpace(makeFromExifImg)) CameraMaker = makeFromExifImg.Trim();
                 }
                 if (string.IsNullOrEmpty(CameraModel) && exifImg != null)
                 {
-                    var modelFromExifImg = exifImg.GetDescription(0x0110);
+                    var modelFromExifImg = exifImg.GetDescription(ExifDirectoryBase.TagModel);
                     if (!string.IsNullOrWhiteSpace(modelFromExifImg)) CameraModel = modelFromExifImg.Trim();
                 }
 
@@ -823,21 +823,21 @@ namespace Img.Models
                 // 1) 优先尝试从 ExifSubIfdDirectory 中读取标准的 LensModel (0xA434)
                 if (exifSubIfd != null)
                 {
-                    var lensModel = exifSubIfd.GetDescription(0xA434);
+                    var lensModel = exifSubIfd.GetDescription(ExifDirectoryBase.TagLensModel);
                     if (!string.IsNullOrWhiteSpace(lensModel)) LensModel = lensModel.Trim();
                 }
 
                 // 2) 降级机制：尝试从 ExifImageDirectory 中读取
                 if (string.IsNullOrEmpty(LensModel) && exifImg != null)
                 {
-                    var lensFromExifImg = exifImg.GetDescription(0xA434);
+                    var lensFromExifImg = exifImg.GetDescription(ExifDirectoryBase.TagLensModel);
                     if (!string.IsNullOrWhiteSpace(lensFromExifImg)) LensModel = lensFromExifImg.Trim();
                 }
 
                 // 3) 极端降级机制：尝试从 Sony 厂商专有 MakerNote 中读取 LensSpec
                 if (string.IsNullOrEmpty(LensModel) && sonyMaker != null)
                 {
-                    var lensSpecStr = sonyMaker.GetDescription(0xB02A);
+                    var lensSpecStr = sonyMaker.GetDescription(SonyType1MakernoteDirectory.TagLensSpec);
                     if (!string.IsNullOrWhiteSpace(lensSpecStr))
                     {
                         var trimmed = lensSpecStr.Trim();
@@ -855,22 +855,22 @@ namespace Img.Models
                 {
                     // Each maker-note source is tried only while LensModel is still empty, in the
                     // order Canon, Nikon, Olympus.
-                    var lensFromCanon = canonMaker.GetDescription(149);
+                    var lensFromCanon = canonMaker.GetDescription(CanonMakernoteDirectory.TagLensModel);
                     if (!string.IsNullOrWhiteSpace(lensFromCanon)) LensModel = lensFromCanon.Trim();
                 }
                 if (string.IsNullOrEmpty(LensModel) && nikonMaker != null)
                 {
-                    var lensFromNikon = nikonMaker.GetDescription(132);
+                    var lensFromNikon = nikonMaker.GetDescription(NikonType2MakernoteDirectory.TagLens);
                     if (!string.IsNullOrWhiteSpace(lensFromNikon)) LensModel = lensFromNikon.Trim();
                 }
                 if (string.IsNullOrEmpty(LensModel) && olympusMaker != null)
                 {
-                    var lensFromOlympus = olympusMaker.GetDescription(0xA434);
+                    var lensFromOlympus = olympusMaker.GetDescription(ExifDirectoryBase.TagLensModel);
                     if (!string.IsNullOrWhiteSpace(lensFromOlympus)) LensModel = lensFromOlympus.Trim();
                 }
 
                 // ---------------- Aperture ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetRational(33437, out var ap))
+                if (exifSubIfd != null && exifSubIfd.TryGetRational(ExifDirectoryBase.TagFNumber, out var ap))
                 {
                     double apValue = ap.ToDouble();
                     // "F1" uses the current culture, so 2.8 shows as "F2.8" or "F2,8" depending on
@@ -879,7 +879,7 @@ namespace Img.Models
                 }
 
                 // ---------------- Max Aperture ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetRational(37381, out var maxAp))
+                if (exifSubIfd != null && exifSubIfd.TryGetRational(ExifDirectoryBase.TagMaxAperture, out var maxAp))
                 {
                     // The tag holds an APEX value; the F-number is 2^(APEX/2), so APEX 3 gives F2.8.
                     double maxApValue = Math.Pow(2, maxAp.ToDouble() / 2);
@@ -887,7 +887,7 @@ namespace Img.Models
                 }
 
                 // ---------------- Exposure Time ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetRational(33434, out var exp))
+                if (exifSubIfd != null && exifSubIfd.TryGetRational(ExifDirectoryBase.TagExposureTime, out var exp))
                 {
                     // Non-positive values or a failed conversion give "", which replaces any
                     // earlier text.
@@ -895,7 +895,7 @@ namespace Img.Models
                 }
 
                 // ---------------- Exposure Compensation ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetRational(37380, out var ec))
+                if (exifSubIfd != null && exifSubIfd.TryGetRational(ExifDirectoryBase.TagExposureBias, out var ec))
                 {
                     double ecValue = ec.ToDouble();
                     // Values within 0.01 of zero show as "0 EV" instead of a signed zero. For
@@ -913,7 +913,7 @@ namespace Img.Models
                 }
 
                 // ---------------- Exposure Program ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetInt32(34850, out var expProgram))
+                if (exifSubIfd != null && exifSubIfd.TryGetInt32(ExifDirectoryBase.TagExposureProgram, out var expProgram))
                 {
                     // Unlisted codes keep their number, e.g. 9 gives "Exposure program: 9".
                     ExposureProgram = expProgram switch
@@ -932,21 +932,21 @@ namespace Img.Models
                 }
 
                 // ---------------- ISO ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetInt32(34855, out var iso))
+                if (exifSubIfd != null && exifSubIfd.TryGetInt32(ExifDirectoryBase.TagIsoEquivalent, out var iso))
                 {
                     // For example, 400 gives "ISO-400".
                     Iso = "ISO-" + iso.ToString();
                 }
 
                 // ---------------- Focal Length ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetRational(37386, out var focal))
+                if (exifSubIfd != null && exifSubIfd.TryGetRational(ExifDirectoryBase.TagFocalLength, out var focal))
                 {
                     double focalValue = focal.ToDouble();
                     FocalLength = $"{focalValue:F1} mm";
                 }
 
                 // ---------------- Flash ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetInt32(37385, out var flash))
+                if (exifSubIfd != null && exifSubIfd.TryGetInt32(ExifDirectoryBase.TagFlash, out var flash))
                 {
                     // Kept as raw hex with at least two digits: 16 gives "0x10", and 1 gives
                     // "0x01".
@@ -954,7 +954,7 @@ namespace Img.Models
                 }
 
                 // ---------------- White Balance ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetInt32(41987, out var wb))
+                if (exifSubIfd != null && exifSubIfd.TryGetInt32(ExifDirectoryBase.TagWhiteBalanceMode, out var wb))
                 {
                     WhiteBalance = wb switch
                     {
@@ -965,7 +965,7 @@ namespace Img.Models
                 }
 
                 // ---------------- Metering Mode ----------------
-                if (exifSubIfd != null && exifSubIfd.TryGetInt32(37383, out var meter))
+                if (exifSubIfd != null && exifSubIfd.TryGetInt32(ExifDirectoryBase.TagMeteringMode, out var meter))
                 {
                     // 255 has its own label; codes from 7 to 254 show the number.
                     MeteringMode = meter switch
