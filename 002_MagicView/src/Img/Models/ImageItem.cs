@@ -143,7 +143,6 @@ namespace Img.Models
         /// <summary>传统元数据字段（使用 MetadataExtractor）</summary>
         public IReadOnlyList<Directory> Directories => this._directories;
 
-        // 15. 关键指针 / 状态区
         public bool IsGif => string.Equals(Path.GetExtension(FilePath), ".gif", StringComparison.OrdinalIgnoreCase);
         public bool IsFull { get; set; } = false;
 
@@ -155,7 +154,6 @@ namespace Img.Models
             "RAF","CR2","CR3","ARW","NEF","DNG","RW2","ORF","SRW","PEF","MRW","3FR","RWL","IIQ","KDC"
         };
 
-        // 16. UI 自定义展示 / 辅助字段
         public string FileSizeString => GetFileSizeString();
         public string DimensionsString => GetDimensionsString();
         /// <summary>
@@ -280,7 +278,6 @@ namespace Img.Models
             private set => SetField(ref _meteringMode, value);
         }
 
-        // 17. 新式业务方法 / 集中构造
         public ImageItem(string filePath)
         {
             // With this constant fixed at 2, InitMetadata always runs first, and InitDefault runs
@@ -311,13 +308,11 @@ namespace Img.Models
             }
         }
 
-        // 18. 辅助构造与装配链
         private void InitWpfImgInfo(string filePath)
         {
             ExifInfo = ImageExifService.ExtractExifInfo(filePath);
         }
 
-        // 18. 辅助构造与装配链
         private void InitDefault(string filePath)
         {
             FilePath = filePath;
@@ -347,7 +342,6 @@ namespace Img.Models
             }
         }
 
-        // 18. 辅助构造与装配链
         private void InitMetadata(string filePath)
         {
             // 使用：添加MetadataExtractor元数据数据
@@ -491,7 +485,6 @@ namespace Img.Models
             }
         }
 
-        // 17. 新式业务方法 / 集中构造
         public Task EnsureExpandLoadedAsync(CancellationToken ct)
         {
             // This lock guards only _expandLoaded. The property writes below happen outside it on
@@ -628,7 +621,6 @@ namespace Img.Models
             }, ct);
         }
 
-        // 17. 新式业务方法 / 集中构造
         public bool IsExpandLoaded
         {
             get

@@ -20,7 +20,7 @@ namespace Img.Services
         public string FriendlyTypeName { get; set; } // FriendlyTypeName of the chosen ProgID or AssocQueryString
         public string DefaultIcon { get; set; }      // DefaultIcon of the chosen ProgID
         public string OpenCommand { get; set; }      // HKCR\<chosenProgId>\shell\open\command
-        public string DefaultAppName { get; set; }   // 新增：应用默认显示名称
+        public string DefaultAppName { get; set; }   // 应用默认显示名称
     }
 
     public static class FileAssociation

@@ -25,7 +25,6 @@ namespace Img.UserContents
         {
             public string DisplayName { get; set; } = string.Empty;   // UI 显示
             public string Extension { get; set; } = string.Empty;     // 真实后缀
-            // 新增一个 OldChecked 属性
             public bool OldChecked { get; set; }
             private bool _isChecked;
             public bool IsChecked
@@ -104,7 +103,7 @@ namespace Img.UserContents
                 DataContext = this;
             }
 
-            // 2) 初始化扩展列表
+            // 初始化扩展列表
             InitializeExtensions();
 
         }

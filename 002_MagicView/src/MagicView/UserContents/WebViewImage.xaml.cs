@@ -492,12 +492,10 @@ function shouldFitAtOpen() {
     if (shouldFitAtOpen()) {
         fit();
     } else {
-        // 你已经实现了 actual()
         st.scale = 1;
         st.translateX = 0;
         st.translateY = 0;
         apply();
-        // 或者直接：window.__mv.actual();
     }
 
     requestAnimationFrame(function () {
@@ -536,7 +534,6 @@ function shouldFitAtOpen() {
       st.imgH = 0;
     },
 
-    // ✅ 你 C# 里有调用但原 JS 没实现的接口，补齐
     actual: function () { st.scale = 1; st.translateX = 0; st.translateY = 0; apply(); },
     resetPan: function () { st.translateX = 0; st.translateY = 0; apply(); },
     stopDrag: function () { isDragging = false; miniDragging = false; },
@@ -547,7 +544,7 @@ function shouldFitAtOpen() {
                     img.classList.toggle(""checker"");
                     return img.classList.contains(""checker"");
                 },
-    // ✅ 新增：单页切图
+    // 单页切图
     setImage: setImage
   };
 
