@@ -220,9 +220,8 @@ Process.GetCurrentProcess().MainModule?.FileName
                 return false;
             }
 
-            List<string> all = [.. formats];
             bool ok = true;
-            foreach (var ext in all)
+            foreach (var ext in formats)
             {
                 // Blank entries are skipped without marking the result as failed, unlike
                 // AssociateAllFormats, where a blank entry counts as a failure.

@@ -418,7 +418,7 @@ namespace Img.UserContents
             foreach (var item in ExtensionItems)
             {
                 if (failed.Contains(item.Extension)) continue;
-                iniConfig.WriteValue<bool>(iniConfigSection, item.Extension.Trim('.').ToUpperInvariant(), item.IsChecked);
+                iniConfig.WriteValue(iniConfigSection, item.Extension.Trim('.').ToUpperInvariant(), item.IsChecked);
                 item.OldChecked = item.IsChecked; // 更新旧状态
             }
 

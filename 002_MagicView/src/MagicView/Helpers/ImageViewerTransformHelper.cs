@@ -218,8 +218,7 @@ namespace MagicView.Helpers
 
             // Scale 1 shows one canonical DIP per host DIP, unless MinScale or MaxScale excludes
             // 1.
-            double s = 1.0;
-            s = Clamp(s, MinScale, MaxScale);
+            double s = Clamp(1.0, MinScale, MaxScale);
 
             _scale.ScaleX = s;
             _scale.ScaleY = s;

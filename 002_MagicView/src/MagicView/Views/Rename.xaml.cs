@@ -298,8 +298,7 @@ namespace MagicView.Views
                             !string.IsNullOrEmpty(border.Uid))
                         {
                             //利用大括号双向保存 模板文本 和 tag  标签
-                            string resultString = "{" + border.Uid + "}";
-                            builder.Append(resultString);
+                            builder.Append("{" + border.Uid + "}");
                         }
                         break;
                 }
